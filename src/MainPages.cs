@@ -249,7 +249,7 @@ internal sealed partial class Main
     TextBlock message = Text("", 14, Accent);
     async void Restore()
     {
-      if (busy || profile.ReadOnly) return;
+      if (busy) return;
       busy = true;
       body.IsEnabled = menu.IsEnabled = false;
       message.Text = "";
@@ -257,8 +257,8 @@ internal sealed partial class Main
       {
         // Recover runs off the UI thread and returns a new profile. It is saved before it replaces
         // the current one, so a failed save leaves the old profile in memory.
-        Profile restored = await System.Threading.Tasks.Task.Run(() => profile.Recover(
-          field.Text?.Trim() ?? "", id, local.IsChecked == true));
+        Profile restored = await System.Threading.Tasks.Task.Run(() => Profile.Recover(
+          id, field.Text?.Trim() ?? "", local.IsChecked == true));
         restored.Save();
         profile = restored;
         invite.Clear();

@@ -253,17 +253,19 @@ internal sealed partial class Main
       busy = true;
       body.IsEnabled = menu.IsEnabled = false;
       message.Text = "";
+      // Controls may be read only on the UI thread, so the code and the checkbox are read here.
+      string code = field.Text?.Trim() ?? "";
+      bool keyLocal = local.IsChecked == true, restoredOk = false;
       try
       {
         // Recover runs off the UI thread and returns a new profile. It is saved before it replaces
         // the current one, so a failed save leaves the old profile in memory.
-        Profile restored = await System.Threading.Tasks.Task.Run(() => Profile.Recover(
-          id, field.Text?.Trim() ?? "", local.IsChecked == true));
+        Profile restored = await System.Threading.Tasks.Task.Run(() => Profile.Recover(id, code, keyLocal));
         restored.Save();
         profile = restored;
         invite.Clear();
         status.Text = "Доступ восстановлен";
-        Page(3);
+        restoredOk = true;
       }
       catch (Exception error)
       {
@@ -273,6 +275,8 @@ internal sealed partial class Main
       {
         busy = false;
         body.IsEnabled = menu.IsEnabled = true;
+        // Page refuses while busy, so the restored profile is drawn only now.
+        if (restoredOk && !closed) Page(3);
       }
     }
     return Card(Stack(

@@ -255,7 +255,7 @@ internal sealed partial class Main
       message.Text = "";
       // Controls may be read only on the UI thread, so the code and the checkbox are read here.
       string code = field.Text?.Trim() ?? "";
-      bool keyLocal = local.IsChecked == true, restoredOk = false;
+      bool keyLocal = local.IsChecked == true;
       try
       {
         // Recover runs off the UI thread and returns a new profile. It is saved before it replaces
@@ -265,7 +265,6 @@ internal sealed partial class Main
         profile = restored;
         invite.Clear();
         status.Text = "Доступ восстановлен";
-        restoredOk = true;
       }
       catch (Exception error)
       {
@@ -275,8 +274,9 @@ internal sealed partial class Main
       {
         busy = false;
         body.IsEnabled = menu.IsEnabled = true;
-        // Page refuses while busy, so the restored profile is drawn only now.
-        if (restoredOk && !closed) Page(3);
+        // Page refuses while busy, so the restored profile is drawn only now; a failed restore
+        // leaves the locked profile and the form with its message.
+        if (!profile.ReadOnly && !closed) Page(3);
       }
     }
     return Card(Stack(

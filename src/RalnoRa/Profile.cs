@@ -89,16 +89,17 @@ sealed class Profile
         // Round-trip check, so an unreadable blob never replaces the current one.
         if (Vault.Open(AccessContext, key, protectedAccess, 68) != raw)
             throw new CryptographicException();
+        string previous = Permission;
         Permission = protectedAccess;
-        // If the save fails, Permission is cleared and the exception rethrown; Password and the
-        // flags are assigned only after a successful save.
+        // If the save fails, the previous Permission is restored and the exception rethrown;
+        // Password and the flags are assigned only after a successful save.
         try
         {
             Save();
         }
         catch
         {
-            Permission = "";
+            Permission = previous;
             throw;
         }
         Password = next;

@@ -149,8 +149,7 @@ internal class Channel : IDisposable
     private void SessionKey(Pair dh, byte[] other, byte[] verifier, string host)
     {
         using var mac = new HMACSHA256(verifier);
-        var viewer = ViewerId;
-        var context = Encoding.ASCII.GetBytes("NRD2/" + host + "/" + viewer + (Permanent ? "/fixed" : "/temporary"));
+        var context = Encoding.ASCII.GetBytes("NRD2/" + host + "/" + ViewerId + (Permanent ? "/fixed" : "/temporary"));
         var secret = dh.Shared(other);
         var data = new byte[context.Length + secret.Length];
         context.CopyTo(data, 0);
@@ -377,9 +376,8 @@ internal class Channel : IDisposable
             // over everything before it. A 1-byte payload gives 8+16+16+32 = 72 bytes.
             wire.Write(BitConverter.GetBytes(sent++));
             wire.Write(aes.IV);
-            using var iv = aes.CreateEncryptor();
-            var encrypted = iv.TransformFinalBlock(data, 0, data.Length);
-            wire.Write(encrypted);
+            using var encryptor = aes.CreateEncryptor();
+            wire.Write(encryptor.TransformFinalBlock(data, 0, data.Length));
             wire.Write(mac.ComputeHash(wire.ToArray()));
             if (stream is not null)
             {
@@ -418,9 +416,9 @@ internal class Channel : IDisposable
             stop.CancelAfter(45000);
         var initVector = new byte[16];
         Array.Copy(packet, 8, initVector, 0, 16);
-        using var inverse = aes.CreateDecryptor(Derive(rx + "enc"), initVector);
+        using var decryptor = aes.CreateDecryptor(Derive(rx + "enc"), initVector);
         // Ciphertext starts after the counter and IV at byte 24.
-        return inverse.TransformFinalBlock(packet, 24, bodyLength - 24);
+        return decryptor.TransformFinalBlock(packet, 24, bodyLength - 24);
     }
 
     public void Dispose()
@@ -504,7 +502,7 @@ internal static class SessionText
     public static void Send(string value, Action<byte[]> send)
     {
         if (string.IsNullOrEmpty(value)) return;
-        var bytes = new StringBuilder();
+        var text = new StringBuilder();
         for (var index = 0; index < value.Length; index++)
         {
             var character = value[index];
@@ -512,17 +510,17 @@ internal static class SessionText
             if (char.IsHighSurrogate(character))
             {
                 if (!char.IsSurrogatePair(value, index)) continue;
-                bytes.Append(character);
+                text.Append(character);
                 character = value[++index];
             }
-            bytes.Append(character);
-            if (bytes.Length >= 30)
+            text.Append(character);
+            if (text.Length >= 30)
             {
-                send(Encode(bytes.ToString()));
-                bytes.Clear();
+                send(Encode(text.ToString()));
+                text.Clear();
             }
         }
-        if (bytes.Length > 0) send(Encode(bytes.ToString()));
+        if (text.Length > 0) send(Encode(text.ToString()));
     }
 
     private static byte[] Encode(string value)
@@ -570,7 +568,7 @@ internal sealed class DisplaySlots
     {
         if (count < 2) return jpeg;
         if (count > 255 || slot < 0 || slot >= count) throw new InvalidDataException();
-        var packet = new byte[]{0xff,0xfe,0x00,0x09,0x4e,0x52,0x44,0x4d,0x31,(byte)count,(byte)slot};
+        byte[] packet = [.. marker, (byte)count, (byte)slot];
         var marked = new byte[jpeg.Length + packet.Length];
         Buffer.BlockCopy(jpeg, 0, marked, 0, 2);
         Buffer.BlockCopy(packet, 0, marked, 2, packet.Length);

@@ -34,7 +34,9 @@ internal sealed partial class Main
     {
       if (control.Parent is Panel panel) panel.Children.Remove(control);
     }
-    Highlight(n); StackPanel p = Stack(Heading(n)); p.MaxWidth = 724;
+    Highlight(n);
+    StackPanel p = Stack(Heading(n));
+    p.MaxWidth = 724;
     p.HorizontalAlignment = HorizontalAlignment.Stretch;
     body.Child = new ScrollViewer { Content = p, HorizontalContentAlignment = HorizontalAlignment.Stretch };
     // A locked profile gets a reopen button on every page. When a recovery ID exists, page 3 also

@@ -417,53 +417,53 @@ internal sealed partial class Main
         if (viewing && c.Chat.Handle(frame, false)) RefreshChat();
         else
         {
-        // A one-byte reply is the host's refusal: 2 means it was declined, anything else means the
-        // request timed out.
-        if (frame.Length == 1)
-        {
-          status.Text = frame[0] == 2 ? "Пользователь отклонил запрос" : "Срок ожидания истёк";
-          return;
-        }
-        using MemoryStream stream = new(frame);
-        // The header must be JPEG at no more than 4096 pixels per side before the full bitmap is
-        // decoded; anything else ends the session with InvalidDataException.
-        using (var info = SKCodec.Create(stream))
-        {
-          if (info == null || info.EncodedFormat != SKEncodedImageFormat.Jpeg
-            || info.Info.Width > 4096 || info.Info.Height > 4096) throw new InvalidDataException();
-        }
-        using MemoryStream input = new(frame);
-        var preview = new Bitmap(input);
-        // The old bitmap is disposed only after the new one is shown, so the image never displays
-        // a disposed bitmap.
-        var old = image.Source as Bitmap;
-        image.Source = preview;
-        old?.Dispose();
-        if (slots.Read(frame))
-        {
-          cycle.Content = slots.Label;
-          cycle.IsVisible = true;
-          cycle.IsEnabled = !slots.Waiting;
-        }
-        // The first frame completes the setup: chat negotiation, text support, the full-body
-        // remote view, and the address book offer for relay IDs not yet saved.
-        if (!viewing)
-        {
-          await SessionChat.Negotiate(c, frame);
-          if (session != c) return;
-          RefreshChat();
-          literalText = SessionText.Supported(frame);
-          linked = viewing = true;
-          ((Control)menu.Parent).IsVisible = false;
-          body.IsEnabled = true;
-          body.Padding = new Thickness(0);
-          body.Child = image;
-          image.Focus();
-          status.Text = "Управление  ·  " + address;
-          save.IsVisible = internet && !profile.Book.ContainsKey(address);
-        }
-        // The acknowledgement lets the host capture and send the next frame.
-        await c.Send([3]);
+          // A one-byte reply is the host's refusal: 2 means it was declined, anything else means
+          // the request timed out.
+          if (frame.Length == 1)
+          {
+            status.Text = frame[0] == 2 ? "Пользователь отклонил запрос" : "Срок ожидания истёк";
+            return;
+          }
+          using MemoryStream stream = new(frame);
+          // The header must be JPEG at no more than 4096 pixels per side before the full bitmap is
+          // decoded; anything else ends the session with InvalidDataException.
+          using (var codec = SKCodec.Create(stream))
+          {
+            if (codec == null || codec.EncodedFormat != SKEncodedImageFormat.Jpeg
+              || codec.Info.Width > 4096 || codec.Info.Height > 4096) throw new InvalidDataException();
+          }
+          using MemoryStream input = new(frame);
+          var preview = new Bitmap(input);
+          // The old bitmap is disposed only after the new one is shown, so the image never displays
+          // a disposed bitmap.
+          var old = image.Source as Bitmap;
+          image.Source = preview;
+          old?.Dispose();
+          if (slots.Read(frame))
+          {
+            cycle.Content = slots.Label;
+            cycle.IsVisible = true;
+            cycle.IsEnabled = !slots.Waiting;
+          }
+          // The first frame completes the setup: chat negotiation, text support, the full-body
+          // remote view, and the address book offer for relay IDs not yet saved.
+          if (!viewing)
+          {
+            await SessionChat.Negotiate(c, frame);
+            if (session != c) return;
+            RefreshChat();
+            literalText = SessionText.Supported(frame);
+            linked = viewing = true;
+            ((Control)menu.Parent).IsVisible = false;
+            body.IsEnabled = true;
+            body.Padding = new Thickness(0);
+            body.Child = image;
+            image.Focus();
+            status.Text = "Управление  ·  " + address;
+            save.IsVisible = internet && !profile.Book.ContainsKey(address);
+          }
+          // The acknowledgement lets the host capture and send the next frame.
+          await c.Send([3]);
         }
       }
     }
@@ -553,7 +553,7 @@ internal sealed partial class Main
   /// is 889, so a pointer at x 500 gives 0.5 and 32767, while x 55 falls just outside and is
   /// dropped unless it is a release.
   /// </summary>
-  private void Mouse(PointerEventArgs e, int k)
+  private void Mouse(PointerEventArgs e, int code)
   {
     if (!viewing || image.Source == null) return;
     var p = e.GetPosition(image);
@@ -564,14 +564,14 @@ internal sealed partial class Main
     if (x is < 0 or > 1 || y is < 0 or > 1)
     {
       // Only releases outside the frame are sent, clamped to the edge.
-      if (k is 4 or 16)
+      if (code is 4 or 16)
       {
         x = Math.Clamp(x, 0, 1);
         y = Math.Clamp(y, 0, 1);
       }
       else return;
     }
-    SendInput(Screen.Input(2, (int)(Math.Clamp(x, 0, 1) * 65535), (int)(Math.Clamp(y, 0, 1) * 65535), k));
+    SendInput(Screen.Input(2, (int)(Math.Clamp(x, 0, 1) * 65535), (int)(Math.Clamp(y, 0, 1) * 65535), code));
   }
 
   /// <summary>

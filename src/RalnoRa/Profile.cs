@@ -8,8 +8,6 @@
  * SaveTo, and ToLocal and Recover hold a lock file while they compare the disk copy with the state
  * they started from.
  */
-using Avalonia.Controls;
-using Avalonia.Media;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -143,7 +141,7 @@ sealed class Profile
         {
             // CreateNew fails if the file already exists, so an existing key is never overwritten.
             // Flush(true) pushes the bytes to disk, and the buffer is zeroed afterwards.
-            using (var stream = new FileStream(name, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
+            using (var stream = new FileStream(name, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None, UnixCreateMode = Private }))
             {
                 byte[] raw = Convert.FromBase64String(create);
                 try { stream.Write(raw); stream.Flush(true); } finally { CryptographicOperations.ZeroMemory(raw); }
@@ -151,7 +149,7 @@ sealed class Profile
         }
         FileInfo info = new FileInfo(name);
         // The file must be real, not a link, exactly 32 bytes long and exactly owner read/write.
-        if (!info.Exists || info.LinkTarget != null || info.Length != 32 || File.GetUnixFileMode(name) != (UnixFileMode.UserRead | UnixFileMode.UserWrite))
+        if (!info.Exists || info.LinkTarget != null || info.Length != 32 || File.GetUnixFileMode(name) != Private)
             throw new IOException("Проверьте файл локального ключа.");
         byte[] value = File.ReadAllBytes(name);
         try { return Convert.ToBase64String(value); } finally { CryptographicOperations.ZeroMemory(value); }
@@ -246,10 +244,6 @@ sealed class Profile
     }
     static string Dir
     {
-        get { return RealDir; }
-    }
-    static string RealDir
-    {
         get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalnoRa"); }
     }
     static string FileName
@@ -341,7 +335,7 @@ sealed class Profile
         string next = FileName + Guid.NewGuid().ToString("N");
         try
         {
-            using (var stream = new FileStream(next, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
+            using (var stream = new FileStream(next, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = Private }))
             {
                 JsonSerializer.Serialize(stream, this);
                 stream.Flush(true);

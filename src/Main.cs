@@ -209,7 +209,6 @@ internal sealed partial class Main : Window
   private DateTime nextUpdate;
   private bool checking, downloading;
   private string updateText = "Идёт проверка…";
-  private int lanPort = Channel.LanPort;
   /// <summary>
   /// Relay endpoint used both to listen under this computer's ID and to join another ID.
   /// </summary>

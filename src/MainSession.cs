@@ -252,7 +252,7 @@ internal sealed partial class Main
     bool linked = false;
     try
     {
-      if (!internet) await c.OpenLan(address, incoming, lanPort);
+      if (!internet) await c.OpenLan(address, incoming, Channel.LanPort);
       if (host)
       {
         string peer;
